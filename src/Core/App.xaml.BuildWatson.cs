@@ -125,7 +125,7 @@ public sealed class UpdateState : INotifyPropertyChanged
     {
         AppSettings.Instance.UpdateReminderSnoozedAtUtc = DateTime.UtcNow;
         AppSettings.Instance.Save();
-        App.Log("[UpdateState] Update reminder snoozed for 24 hours");
+        RotatingFileLogger.Write("[UpdateState] Update reminder snoozed for 24 hours");
         // IsSnoozed is computed, so only this call raises its change. The 24 hours running out
         // raises nothing.
         OnPropertyChanged(nameof(IsSnoozed));

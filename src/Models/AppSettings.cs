@@ -1,14 +1,15 @@
 using System;
 using System.IO;
 using System.Text.Json;
+using Dormetra.Core;
 
 namespace Dormetra.Models
 {
     public sealed class AppSettings
     {
         private const int MOD_NONE = 0x0;
-        private const int MOD_ALT = 0x1;
-        private const int MOD_CONTROL = 0x2;
+        internal const int MOD_ALT = 0x1;
+        internal const int MOD_CONTROL = 0x2;
         private const int VK_SPACE = 0x20;
         private const int VK_LWIN = 0x5B;
         private const int VK_F1 = 0x70;
@@ -140,7 +141,7 @@ namespace Dormetra.Models
             }
             catch (Exception ex)
             {
-                App.Log($"[AppSettings] Load failed, using defaults: {ex.Message}");
+                RotatingFileLogger.Write($"[AppSettings] Load failed, using defaults: {ex.Message}");
             }
             return new AppSettings();
         }
@@ -163,7 +164,7 @@ namespace Dormetra.Models
             catch (Exception ex)
             {
                 // Don't crash the engine if settings can't be persisted.
-                App.Log($"[AppSettings] Save failed: {ex.Message}");
+                RotatingFileLogger.Write($"[AppSettings] Save failed: {ex.Message}");
             }
         }
 
