@@ -316,7 +316,7 @@ public partial class App : Application
                 var token = await CredentialManager.Instance.GetAccessTokenAsync();
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
                 using var request = new System.Net.Http.HttpRequestMessage(
-                    System.Net.Http.HttpMethod.Get, "https://api.vendor.example/v1/auth/ping");
+                    System.Net.Http.HttpMethod.Get, $"{ApiConstants.EffectiveApiBase}/v1/auth/ping");
                 request.Headers.Authorization =
                     new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
                 var response = await HttpService.Client.SendAsync(request, cts.Token);

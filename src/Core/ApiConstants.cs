@@ -14,6 +14,15 @@ public static class ApiConstants
     public const string ApiBase = "https://api.voicehub.example";
 
     /// <summary>
+    /// The base every API call is built on: the DORMETRA_API_BASE environment variable when set
+    /// (e.g. http://127.0.0.1:8765 for the stand-in), else <see cref="ApiBase"/>.
+    /// </summary>
+    public static string EffectiveApiBase =>
+        Environment.GetEnvironmentVariable("DORMETRA_API_BASE") is { Length: > 0 } configured
+            ? configured.TrimEnd('/')
+            : ApiBase;
+
+    /// <summary>
     /// Base URL for the Dormetra website.
     /// </summary>
     public const string WebBase = "https://voicehub.example";

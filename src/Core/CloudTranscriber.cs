@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
 using System.Runtime.Versioning;
 using System.Threading.Tasks;
@@ -56,7 +59,7 @@ namespace Dormetra.Core
             try
             {
                 using var request = new HttpRequestMessage(HttpMethod.Post,
-                    $"https://api.voicehub.example/v1/warmup");
+                    $"{ApiConstants.EffectiveApiBase}/v1/warmup");
                 request.Content = new ByteArrayContent(Array.Empty<byte>());
                 // 5s ceiling so a stuck TCP/TLS handshake can't hang the probe indefinitely.
                 using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(5));
@@ -66,6 +69,63 @@ namespace Dormetra.Core
                 OnLog?.Invoke("[CloudTranscriber] API warmed up");
             }
             catch (Exception ex) { OnLog?.Invoke($"[CloudTranscriber] Warmup failed (non-fatal): {ex.Message}"); }
+        }
+
+        /// <summary>
+        /// Trims, normalizes and encodes the clip, then posts it to /v1/transcribe with the
+        /// language, prompt, spelling, output language and the tail of the previous transcription.
+        /// Returns null, without a request, when too little sound is left after trimming. A
+        /// non-success HTTP status throws with the status in its message.
+        /// </summary>
+        public async Task<TranscribeResult?> TranscribeAsync(float[] samples, AppSettings settings)
+        {
+            var trimmed = TrimSilence(samples, SilenceTrimThreshold, SilenceTrimMarginSamples);
+            if (trimmed.Length < MinAudioSamples)
+            {
+                OnLog?.Invoke($"[CloudTranscriber] Skipped: {trimmed.Length} samples left after trimming silence");
+                return null;
+            }
+            var ogg = SamplesToOggOpus(PeakNormalize(trimmed));
+
+            var context = _lastTranscription;
+            if (context != null && context.Length > MaxContextChars)
+                context = context[^MaxContextChars..];
+            var query = new List<string>();
+            foreach (var (name, value) in new[]
+            {
+                ("language", settings.LanguageCode),
+                ("prompt", settings.LanguagePrompt),
+                ("spelling", settings.SpellingVariant),
+                ("outputLanguage", settings.OutputLanguageName),
+                ("context", context),
+            })
+            {
+                if (!string.IsNullOrEmpty(value))
+                    query.Add($"{name}={Uri.EscapeDataString(value)}");
+            }
+
+            using var request = new HttpRequestMessage(HttpMethod.Post,
+                $"{ApiConstants.EffectiveApiBase}/v1/transcribe?{string.Join("&", query)}");
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer",
+                await CredentialManager.Instance.GetAccessTokenAsync().ConfigureAwait(false));
+            request.Content = new ByteArrayContent(ogg);
+            request.Content.Headers.ContentType = new MediaTypeHeaderValue("audio/ogg");
+
+            OnLog?.Invoke($"[CloudTranscriber] POST /v1/transcribe: {trimmed.Length} samples, {ogg.Length} bytes");
+            using var response = await HttpService.Client.SendAsync(request).ConfigureAwait(false);
+            if (!response.IsSuccessStatusCode)
+            {
+                OnLog?.Invoke($"[CloudTranscriber] Transcription failed: HTTP {(int)response.StatusCode}");
+                throw new HttpRequestException($"Transcription failed: HTTP {(int)response.StatusCode}");
+            }
+
+            var body = await response.Content.ReadFromJsonAsync<ApiResponse>().ConfigureAwait(false)
+                ?? throw new HttpRequestException("Transcription failed: empty response");
+            var result = new TranscribeResult(body.text ?? "", body.status, body.originalText, body.translationError);
+            if (result.Text.Length > 0)
+                _lastTranscription = result.Text;
+            OnLog?.Invoke($"[CloudTranscriber] Status {result.Status}, {result.Text.Length} chars");
+            return result;
         }
 
         /// <summary>
