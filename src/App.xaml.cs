@@ -138,28 +138,29 @@ public partial class App : Application
             }
         }
 
-        // Show onboarding on first launch — returns false if user closed without completing
-        bool freshInstall = false;
-        if (!settings.HasCompletedOnboarding)
-        {
-            var onboarding = new OnboardingWindow();
-            bool? result = onboarding.ShowDialog();
-            // Only an explicit true counts as completion; closing the window yields false or null
-            // and ends the app.
-            if (result != true)
-            {
-                Shutdown();
-                return;
-            }
-            freshInstall = true;
-        }
-
-        // Apply launch startup setting
-        StartupManager.Apply(settings.LaunchAtStartup);
-
         try
         {
             await StartEngineAsync();
+
+            // Show onboarding on first launch — returns false if user closed without completing
+            bool freshInstall = false;
+            if (!settings.HasCompletedOnboarding)
+            {
+                var onboarding = new OnboardingWindow(_engine!);
+                bool? result = onboarding.ShowDialog();
+                // Only an explicit true counts as completion; closing the window yields false or
+                // null and ends the app.
+                if (result != true)
+                {
+                    Shutdown();
+                    return;
+                }
+                freshInstall = true;
+            }
+
+            // Apply launch startup setting
+            StartupManager.Apply(settings.LaunchAtStartup);
+
             if (freshInstall)
             {
                 var hotkeyName = AppSettings.GetHotkeyDisplayName(

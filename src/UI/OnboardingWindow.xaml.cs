@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using Dormetra.Core;
 using Dormetra.Models;
 
 namespace Dormetra.UI
@@ -9,9 +10,11 @@ namespace Dormetra.UI
     {
         private int _step = 1;
         private const int TotalSteps = 3;
+        private readonly DormetraEngine _engine;
 
-        public OnboardingWindow()
+        public OnboardingWindow(DormetraEngine engine)
         {
+            _engine = engine;
             InitializeComponent();
             // Applied here and again on Loaded, since the theme may need the visual tree that only
             // exists once the window is loaded.
@@ -220,6 +223,7 @@ namespace Dormetra.UI
                 // The hotkey is saved and the labels refreshed before step 3 is shown, so the
                 // Try-It text names the chosen keys.
                 SaveHotkeySelection();
+                _engine.ReloadHotkey();
                 UpdateHotkeyDisplay();
                 _step = 3;
                 UpdateStepUI();
