@@ -97,6 +97,21 @@ public class AudioRingBufferTests
     }
 }
 
+public class AudioRecorderTests
+{
+    [Fact]
+    public void FailedStartLeavesTheRecorderStopped()
+    {
+        // No capture device can open here, so the start fails.
+        var recorder = new AudioRecorder();
+        // Releasing the device calls winmm too, which only Windows has.
+        try { recorder.StartRecording(); }
+        catch (DllNotFoundException) { }
+
+        Assert.False(recorder.IsRecording);
+    }
+}
+
 public class ApiConstantsTests
 {
     [Fact]

@@ -84,8 +84,8 @@ namespace Dormetra.Core
                 // Set _isCapturing BEFORE StartRecording so the first DataAvailable callback
                 // passes the gate inside OnDataAvailable.
                 _isCapturing = true;
-                // This is set before the device starts, so if StartRecording throws, the recorder
-                // stays marked as recording and a later StopRecording still cleans up.
+                // This is set before the device starts, so if StartRecording throws, the
+                // StopRecording in the catch below still cleans up.
                 _isRecording = true;
                 _waveIn.StartRecording();
                 // The baseline is taken after capture starts. Any device count below it is treated
@@ -115,6 +115,7 @@ namespace Dormetra.Core
             }
             catch (Exception ex)
             {
+                StopRecording();
                 OnError?.Invoke($"Failed to start recording: {ex.Message}");
             }
         }
