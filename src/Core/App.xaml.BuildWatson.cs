@@ -77,10 +77,12 @@ public sealed class UpdateState : INotifyPropertyChanged
         {
             if (string.IsNullOrEmpty(_forceDate)) return null;
 
-            // Try ISO 8601 first (handles "2026-06-19T00:00:00Z" etc.)
+            // Try ISO 8601 first (handles "2026-06-19T00:00:00Z" etc.); a value without a zone,
+            // such as "2026-06-19", is read as UTC.
             if (System.DateTime.TryParse(_forceDate,
                     System.Globalization.CultureInfo.InvariantCulture,
-                    System.Globalization.DateTimeStyles.RoundtripKind,
+                    System.Globalization.DateTimeStyles.AssumeUniversal |
+                    System.Globalization.DateTimeStyles.AdjustToUniversal,
                     out var dt)) return dt;
 
             // Fallback: date-only "2026-06-19" → midnight UTC
