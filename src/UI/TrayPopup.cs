@@ -278,6 +278,7 @@ namespace Dormetra.UI
         private void OnSignOutClick(object sender, RoutedEventArgs e)
         {
             CredentialManager.Instance.Logout();
+            UpdateStatus(_engine.State);
             UpdateAccount();
         }
 
