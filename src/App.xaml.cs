@@ -42,7 +42,7 @@ public partial class App : Application
     // while still preventing a runaway payload from any same-user process from inflating memory.
     private const int MaxDeepLinkLength = 4096;
 
-    // Shared write logger — delegates to RotatingFileLogger (CA1-22 consolidation).
+    // Shared write logger — delegates to RotatingFileLogger.
     public static void Log(string msg) => RotatingFileLogger.Write(msg);
 
     // ── Startup ───────────────────────────────────────────────────────────────
@@ -309,7 +309,7 @@ public partial class App : Application
             _isLaunchCheck = false;
         });
 
-        // Quiet auth ping — reports 401 separately from network failure (CA1-21).
+        // Quiet auth ping — reports 401 separately from network failure.
         _ = Task.Run(async () =>
         {
             try

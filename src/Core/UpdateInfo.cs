@@ -1,5 +1,3 @@
-using System.Windows;
-using System.Windows.Controls;
 namespace Dormetra.Core {
     /// <summary>
     /// Information about available updates.
