@@ -62,7 +62,7 @@ public class AppSettingsTests
     [Fact]
     public void HotkeyDisplayNames()
     {
-        Assert.Equal("Ctrl+Win", AppSettings.GetHotkeyDisplayName(AppSettings.MOD_CONTROL, 0x5B));
+        Assert.Equal("Ctrl+Win", AppSettings.GetHotkeyDisplayName(AppSettings.MOD_CONTROL, AppSettings.VK_LWIN));
         Assert.Equal("F9", AppSettings.GetHotkeyDisplayName(0, 0x78));
         Assert.Equal("Hotkey 0x4+0x41", AppSettings.GetHotkeyDisplayName(0x4, 0x41));
     }

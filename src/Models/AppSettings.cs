@@ -10,11 +10,11 @@ namespace Dormetra.Models
         private const int MOD_NONE = 0x0;
         internal const int MOD_ALT = 0x1;
         internal const int MOD_CONTROL = 0x2;
-        private const int VK_SPACE = 0x20;
-        private const int VK_LWIN = 0x5B;
+        internal const int VK_SPACE = 0x20;
+        internal const int VK_LWIN = 0x5B;
         private const int VK_F1 = 0x70;
-        private const int VK_F7 = 0x76;
-        private const int VK_F8 = 0x77;
+        internal const int VK_F7 = 0x76;
+        internal const int VK_F8 = 0x77;
         private const int VK_F24 = 0x87;
 
         /// <summary>

@@ -162,22 +162,22 @@ namespace Dormetra.UI
                 settings.HotkeyModifiers = AppSettings.MOD_CONTROL;
                 // Ctrl + Win is stored as the Ctrl modifier with the left Windows key as the main
                 // key.
-                settings.HotkeyKey = 0x5B; // VK_LWIN
+                settings.HotkeyKey = AppSettings.VK_LWIN;
             }
             else if (HotkeyAltSpaceRadio.IsChecked == true)
             {
                 settings.HotkeyModifiers = AppSettings.MOD_ALT;
-                settings.HotkeyKey = 0x20; // VK_SPACE
+                settings.HotkeyKey = AppSettings.VK_SPACE;
             }
             else if (HotkeyAltF7Radio.IsChecked == true)
             {
                 settings.HotkeyModifiers = AppSettings.MOD_ALT;
-                settings.HotkeyKey = 0x76; // VK_F7
+                settings.HotkeyKey = AppSettings.VK_F7;
             }
             else if (HotkeyAltF8Radio.IsChecked == true)
             {
                 settings.HotkeyModifiers = AppSettings.MOD_ALT;
-                settings.HotkeyKey = 0x77; // VK_F8
+                settings.HotkeyKey = AppSettings.VK_F8;
             }
             settings.Save();
         }

@@ -22,10 +22,10 @@ namespace Dormetra.UI
             InitializeComponent();
             _hotkeys = new[]
             {
-                (HotkeyCtrlWinRadio, AppSettings.MOD_CONTROL, 0x5B),   // VK_LWIN
-                (HotkeyAltSpaceRadio, AppSettings.MOD_ALT, 0x20),      // VK_SPACE
-                (HotkeyAltF7Radio, AppSettings.MOD_ALT, 0x76),         // VK_F7
-                (HotkeyAltF8Radio, AppSettings.MOD_ALT, 0x77),         // VK_F8
+                (HotkeyCtrlWinRadio, AppSettings.MOD_CONTROL, AppSettings.VK_LWIN),
+                (HotkeyAltSpaceRadio, AppSettings.MOD_ALT, AppSettings.VK_SPACE),
+                (HotkeyAltF7Radio, AppSettings.MOD_ALT, AppSettings.VK_F7),
+                (HotkeyAltF8Radio, AppSettings.MOD_ALT, AppSettings.VK_F8),
             };
             LoadSettings();
             _loading = false;
