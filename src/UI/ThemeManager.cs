@@ -65,9 +65,9 @@ namespace Dormetra.UI
             // The mode is read once here, so the hard-coded brushes below stay consistent with
             // each other during one call.
             bool dark = IsDarkMode;
-            SolidColorBrush FrozenBrush(Color ct)
+            SolidColorBrush FrozenBrush(Color color)
             {
-                var b = new SolidColorBrush(ct);
+                var b = new SolidColorBrush(color);
                 b.Freeze();
                 return b;
             }
@@ -89,57 +89,57 @@ namespace Dormetra.UI
             // Keys are written into this window's own dictionary, so they override same-named
             // application resources only for this window and its children. DynamicResource
             // references pick up the new brushes; StaticResource ones keep the old values.
-            var Theme = window.Resources;
-            Theme["BgPrimary"]   = FrozenBrush(bgP);
-            Theme["BgSecondary"] = FrozenBrush(bgS);
-            Theme["BgTertiary"]  = FrozenBrush(bgT);
-            Theme["BorderColor"] = FrozenBrush(brd);
-            Theme["TextPrimary"] = FrozenBrush(txP);
-            Theme["TextSecondary"] = FrozenBrush(txS);
-            Theme["TextTertiary"]  = FrozenBrush(txT);
-            Theme["GreenBrush"] = FrozenBrush(Green);
-            Theme["AccentBrush"] = FrozenBrush(Accent);
-            Theme["DarkBrush"]  = FrozenBrush(Dark);
+            var resources = window.Resources;
+            resources["BgPrimary"]   = FrozenBrush(bgP);
+            resources["BgSecondary"] = FrozenBrush(bgS);
+            resources["BgTertiary"]  = FrozenBrush(bgT);
+            resources["BorderColor"] = FrozenBrush(brd);
+            resources["TextPrimary"] = FrozenBrush(txP);
+            resources["TextSecondary"] = FrozenBrush(txS);
+            resources["TextTertiary"]  = FrozenBrush(txT);
+            resources["GreenBrush"] = FrozenBrush(Green);
+            resources["AccentBrush"] = FrozenBrush(Accent);
+            resources["DarkBrush"]  = FrozenBrush(Dark);
 
             // Derived hover/pressed backgrounds
-            Theme["HoverBg"] = FrozenBrush(dark ? Color.FromRgb(51,51,51) : Color.FromRgb(249,250,251));
-            Theme["PressedBg"] = FrozenBrush(dark ? Color.FromRgb(58,58,58) : Color.FromRgb(240,240,240));
+            resources["HoverBg"] = FrozenBrush(dark ? Color.FromRgb(51,51,51) : Color.FromRgb(249,250,251));
+            resources["PressedBg"] = FrozenBrush(dark ? Color.FromRgb(58,58,58) : Color.FromRgb(240,240,240));
 
             // Button colors
-            Theme["ButtonBg"] = FrozenBrush(dark ? Color.FromRgb(44,44,44) : Color.FromRgb(255,255,255));
-            Theme["ButtonBorder"] = FrozenBrush(dark ? Color.FromRgb(56,56,56) : Color.FromRgb(217,217,217));
-            Theme["ButtonText"] = FrozenBrush(dark ? Color.FromRgb(255,255,255) : Color.FromRgb(60,64,67));
-            Theme["CtaButtonBg"] = FrozenBrush(dark ? Color.FromRgb(74,82,104) : Color.FromRgb(29,35,52));
-            Theme["CtaButtonHoverBg"] = FrozenBrush(dark ? Color.FromRgb(90,98,120) : Color.FromRgb(45,53,72));
+            resources["ButtonBg"] = FrozenBrush(dark ? Color.FromRgb(44,44,44) : Color.FromRgb(255,255,255));
+            resources["ButtonBorder"] = FrozenBrush(dark ? Color.FromRgb(56,56,56) : Color.FromRgb(217,217,217));
+            resources["ButtonText"] = FrozenBrush(dark ? Color.FromRgb(255,255,255) : Color.FromRgb(60,64,67));
+            resources["CtaButtonBg"] = FrozenBrush(dark ? Color.FromRgb(74,82,104) : Color.FromRgb(29,35,52));
+            resources["CtaButtonHoverBg"] = FrozenBrush(dark ? Color.FromRgb(90,98,120) : Color.FromRgb(45,53,72));
 
             // Separators
-            Theme["SeparatorBrush"] = FrozenBrush(dark ? Color.FromRgb(51,51,51) : Color.FromRgb(227,227,228));
+            resources["SeparatorBrush"] = FrozenBrush(dark ? Color.FromRgb(51,51,51) : Color.FromRgb(227,227,228));
 
             // Selected state
-            Theme["SelectedItemBg"] = FrozenBrush(dark ? Color.FromRgb(26,58,42) : Color.FromRgb(240,253,244));
-            Theme["CircleStroke"] = FrozenBrush(dark ? Color.FromRgb(74,74,74) : Color.FromRgb(209,213,219));
-            Theme["CircleFill"] = FrozenBrush(dark ? Color.FromRgb(44,44,44) : Color.FromRgb(255,255,255));
-            Theme["ProgressTrack"] = FrozenBrush(dark ? Color.FromRgb(56,56,56) : Color.FromRgb(235,235,235));
+            resources["SelectedItemBg"] = FrozenBrush(dark ? Color.FromRgb(26,58,42) : Color.FromRgb(240,253,244));
+            resources["CircleStroke"] = FrozenBrush(dark ? Color.FromRgb(74,74,74) : Color.FromRgb(209,213,219));
+            resources["CircleFill"] = FrozenBrush(dark ? Color.FromRgb(44,44,44) : Color.FromRgb(255,255,255));
+            resources["ProgressTrack"] = FrozenBrush(dark ? Color.FromRgb(56,56,56) : Color.FromRgb(235,235,235));
 
             // Links
-            Theme["LinkBrush"] = FrozenBrush(dark ? Color.FromRgb(96,165,250) : Color.FromRgb(0,122,255));
+            resources["LinkBrush"] = FrozenBrush(dark ? Color.FromRgb(96,165,250) : Color.FromRgb(0,122,255));
 
             // Avatar
-            Theme["AvatarBg"] = FrozenBrush(dark ? Color.FromRgb(30,58,95) : Color.FromRgb(219,234,254));
-            Theme["AvatarFg"] = FrozenBrush(dark ? Color.FromRgb(147,197,253) : Color.FromRgb(29,78,216));
+            resources["AvatarBg"] = FrozenBrush(dark ? Color.FromRgb(30,58,95) : Color.FromRgb(219,234,254));
+            resources["AvatarFg"] = FrozenBrush(dark ? Color.FromRgb(147,197,253) : Color.FromRgb(29,78,216));
 
             // Update banner
-            Theme["UpdateBannerBg"] = FrozenBrush(dark ? Color.FromRgb(58,52,26) : Color.FromRgb(255,243,205));
-            Theme["UpdateBannerFg"] = FrozenBrush(dark ? Color.FromRgb(255,215,96) : Color.FromRgb(133,100,4));
-            Theme["UpdateBannerBorder"] = FrozenBrush(dark ? Color.FromRgb(74,66,26) : Color.FromRgb(255,221,160));
-            Theme["UpdateBannerHoverBg"] = FrozenBrush(dark ? Color.FromRgb(74,68,32) : Color.FromRgb(255,232,160));
+            resources["UpdateBannerBg"] = FrozenBrush(dark ? Color.FromRgb(58,52,26) : Color.FromRgb(255,243,205));
+            resources["UpdateBannerFg"] = FrozenBrush(dark ? Color.FromRgb(255,215,96) : Color.FromRgb(133,100,4));
+            resources["UpdateBannerBorder"] = FrozenBrush(dark ? Color.FromRgb(74,66,26) : Color.FromRgb(255,221,160));
+            resources["UpdateBannerHoverBg"] = FrozenBrush(dark ? Color.FromRgb(74,68,32) : Color.FromRgb(255,232,160));
 
             // Radio / status
-            Theme["RadioActive"] = FrozenBrush(dark ? Color.FromRgb(255,197,116) : Color.FromRgb(29,35,52));
-            Theme["RadioInactive"] = FrozenBrush(dark ? Color.FromRgb(102,102,102) : Color.FromRgb(153,153,153));
-            Theme["ErrorText"] = FrozenBrush(dark ? Color.FromRgb(255,107,107) : Color.FromRgb(255,59,48));
-            Theme["HardLimitBannerBg"] = FrozenBrush(dark ? Color.FromRgb(63,26,26) : Color.FromRgb(254,242,242));
-            Theme["HardLimitText"] = FrozenBrush(dark ? Color.FromRgb(252,107,107) : Color.FromRgb(255,59,48));
+            resources["RadioActive"] = FrozenBrush(dark ? Color.FromRgb(255,197,116) : Color.FromRgb(29,35,52));
+            resources["RadioInactive"] = FrozenBrush(dark ? Color.FromRgb(102,102,102) : Color.FromRgb(153,153,153));
+            resources["ErrorText"] = FrozenBrush(dark ? Color.FromRgb(255,107,107) : Color.FromRgb(255,59,48));
+            resources["HardLimitBannerBg"] = FrozenBrush(dark ? Color.FromRgb(63,26,26) : Color.FromRgb(254,242,242));
+            resources["HardLimitText"] = FrozenBrush(dark ? Color.FromRgb(252,107,107) : Color.FromRgb(255,59,48));
         }
     }
 }
