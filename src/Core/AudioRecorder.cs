@@ -252,9 +252,8 @@ namespace Dormetra.Core
         /// </summary>
         internal void Append(float sample)
         {
-            int i = WriteIndex;
             // The modulo wraps the slot. With Capacity 4, the fifth sample goes to slot 0.
-            _storage[i % Capacity] = sample;
+            _storage[WriteIndex % Capacity] = sample;
             WriteIndex++;
             if (Count < Capacity)
                 Count++;

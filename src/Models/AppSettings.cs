@@ -118,9 +118,9 @@ namespace Dormetra.Models
             if (modifiers == MOD_NONE && key >= VK_F1 && key <= VK_F24)
                 return $"F{key - VK_F1 + 1}";
 
-            if ((modifiers & MOD_CONTROL) != 0 && (modifiers & MOD_ALT) != 0 && key == (int)'A')
+            if ((modifiers & MOD_CONTROL) != 0 && (modifiers & MOD_ALT) != 0 && key == 'A')
                 return "Ctrl+Alt+A";
-            if ((modifiers & MOD_CONTROL) != 0 && (modifiers & MOD_ALT) != 0 && key == (int)'T')
+            if ((modifiers & MOD_CONTROL) != 0 && (modifiers & MOD_ALT) != 0 && key == 'T')
                 return "Ctrl+Alt+T";
 
             // Any unlisted combination is shown as raw hex codes rather than failing.

@@ -242,8 +242,7 @@ namespace Dormetra.UI
                 // be 0 while the section was just made visible.
                 Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Render, new Action(() =>
                 {
-                    var barWidth = UsageSection.ActualWidth;
-                    UsageBar.Width = barWidth * progress;
+                    UsageBar.Width = UsageSection.ActualWidth * progress;
 
                     // Turns orange above 80% of the limit, e.g. past 2,000 of 2,500 words.
                     if (progress > 0.8)
