@@ -232,7 +232,7 @@ namespace Dormetra.UI
                     new System.Func<bool?>(() => TryItTextBox?.Focus()));
                 return;
             }
-            else if (_step == 3)
+            else if (_step == TotalSteps)
             {
                 // Mark onboarding complete and close
                 AppSettings.Instance.HasCompletedOnboarding = true;
@@ -283,7 +283,7 @@ namespace Dormetra.UI
             BackBtn.Visibility = _step > 1 ? Visibility.Visible : Visibility.Collapsed;
 
             // Update Next button label
-            NextBtn.Content = _step == 3 ? "✓ Done" : "Continue";
+            NextBtn.Content = _step == TotalSteps ? "✓ Done" : "Continue";
 
             // Update step circles
             UpdateCircle(Step1Circle, Step1Text, _step, 1);
